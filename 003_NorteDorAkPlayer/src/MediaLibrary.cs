@@ -84,7 +84,7 @@ namespace NorteDor.AkPlayer
                     }
                 }
             }
-            if (w.Codec == WemCodec.ImaAdpcm) return new AdpcmSource(w);
+            if (w.Codec == WemCodec.Adpcm) return new AdpcmSource(w);
             // Other codecs, and Vorbis without codebooks, produce no source.
             if (w.Codec != WemCodec.Vorbis || Codebooks == null) return null;
             float[] pcm;
