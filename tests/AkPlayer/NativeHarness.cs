@@ -48,7 +48,7 @@ public static class NativeHarness
     {
         double sum = 0;
         int n = 0;
-        for (int i = from * 2; i < Math.Min(s.Length, to * 2); i++)
+        for (int i = from * 2; i < Math.Min(s.Length, to * 2L); i++)
         {
             if (channel >= 0 && i % 2 != channel) continue;
             sum += s[i] * s[i];
