@@ -4,32 +4,35 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Layouts;
 using Xunit;
 
-public class AndroidInputTests
+namespace NorteDor.Tests
 {
-    static string Discover(string interfaceName, string deviceClass, string capabilities) =>
-        InputSystem.DiscoverDevice(new InputDeviceDescription { interfaceName = interfaceName, deviceClass = deviceClass, product = "pad", capabilities = capabilities });
-
-    // Registration is once per process, so its order-dependent cases share one test.
-    [Fact]
-    public void RegisterOnAndroidOnlyOnceThenControllersGetTheirLayout()
+    public class AndroidInputTests
     {
-        Application.platform = RuntimePlatform.WindowsPlayer;
-        AndroidGamepad.Register();
-        Assert.Empty(InputSystem.layouts);
-        Assert.Equal(0, InputSystem.findLayoutHookCount);
+        static string Discover(string interfaceName, string deviceClass, string capabilities) =>
+            InputSystem.DiscoverDevice(new InputDeviceDescription { interfaceName = interfaceName, deviceClass = deviceClass, product = "pad", capabilities = capabilities });
 
-        Application.platform = RuntimePlatform.Android;
-        AndroidGamepad.Register();
-        AndroidGamepad.Register();
-        Assert.Equal(new[] { "NorteDorAndroidGamepadHat", "NorteDorAndroidGamepad" }, InputSystem.layouts.Keys);
-        Assert.Equal(1, InputSystem.findLayoutHookCount);
+        // Registration is once per process, so its order-dependent cases share one test.
+        [Fact]
+        public void RegisterOnAndroidOnlyOnceThenControllersGetTheirLayout()
+        {
+            Application.platform = RuntimePlatform.WindowsPlayer;
+            AndroidGamepad.Register();
+            Assert.Empty(InputSystem.layouts);
+            Assert.Equal(0, InputSystem.findLayoutHookCount);
 
-        Assert.Equal("NorteDorAndroidGamepadHat", Discover("Android", "AndroidGameController", "{\"motionAxes\": [0, 1, 15, 16]}"));
-        Assert.Equal("NorteDorAndroidGamepad", Discover("Android", "AndroidGameController", "{\"motionAxes\":[0,1,115,16]}"));
-        Assert.Equal("NorteDorAndroidGamepad", Discover("Android", "AndroidGameController", "{\"motionAxes\":[15,150]}"));
-        Assert.Equal("NorteDorAndroidGamepad", Discover("Android", "AndroidGameController", null));
-        Assert.Null(Discover("Keyboard", "Keyboard", "{\"motionAxes\":[15,16]}"));
-        // Another class of the same interface keeps what was matched, here nothing.
-        Assert.Null(Discover("Android", "AndroidJoystick", "{\"motionAxes\":[15,16]}"));
+            Application.platform = RuntimePlatform.Android;
+            AndroidGamepad.Register();
+            AndroidGamepad.Register();
+            Assert.Equal(new[] { "NorteDorAndroidGamepadHat", "NorteDorAndroidGamepad" }, InputSystem.layouts.Keys);
+            Assert.Equal(1, InputSystem.findLayoutHookCount);
+
+            Assert.Equal("NorteDorAndroidGamepadHat", Discover("Android", "AndroidGameController", "{\"motionAxes\": [0, 1, 15, 16]}"));
+            Assert.Equal("NorteDorAndroidGamepad", Discover("Android", "AndroidGameController", "{\"motionAxes\":[0,1,115,16]}"));
+            Assert.Equal("NorteDorAndroidGamepad", Discover("Android", "AndroidGameController", "{\"motionAxes\":[15,150]}"));
+            Assert.Equal("NorteDorAndroidGamepad", Discover("Android", "AndroidGameController", null));
+            Assert.Null(Discover("Keyboard", "Keyboard", "{\"motionAxes\":[15,16]}"));
+            // Another class of the same interface keeps what was matched, here nothing.
+            Assert.Null(Discover("Android", "AndroidJoystick", "{\"motionAxes\":[15,16]}"));
+        }
     }
 }

@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using NorteDor.AkPlayer;
 using Xunit;
-using static NativeHarness;
+using static NorteDor.Tests.AkPlayer.NativeHarness;
 using static NorteDor.Tests.AkPlayer.BankWriter;
 using H = NorteDor.AkPlayer.HircType;
 

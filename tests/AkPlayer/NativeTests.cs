@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 using NorteDor.AkPlayer;
 using UnityEngine;
 using Xunit;
-using static NativeHarness;
+using static NorteDor.Tests.AkPlayer.NativeHarness;
 
 namespace NorteDor.Tests.AkPlayer
 {
