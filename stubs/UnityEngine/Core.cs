@@ -128,13 +128,8 @@ namespace UnityEngine
     {
         internal List<Transform> children = new List<Transform>();
         public Transform parent { get; private set; }
-        public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         // A direct child by name.
         public Transform Find(string n)
         {
