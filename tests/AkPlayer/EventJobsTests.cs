@@ -4,7 +4,6 @@
  * Tones tell children apart (Tone: 1 = 500 Hz, 2 = 1000 Hz, 4 = 2000 Hz, 0 = silence).
  */
 using System;
-using System.IO;
 using System.Linq;
 using NorteDor.AkPlayer;
 using Xunit;
@@ -60,10 +59,7 @@ public class EventJobsTests {
         return w.Build();
     }
 
-    static void Boot() {
-        File.WriteAllBytes(Path.Combine(Start(), "t.bnk"), Bnk);
-        Assert.Equal(1, Native.CSharp_LoadBank__SWIG_1("t", out _));
-    }
+    static void Boot() => LoadBank(Start(), Bnk);
 
     static uint Post(uint ev, ulong go = Go) => Native.CSharp_PostEvent__SWIG_5(ev, go);
 

@@ -4,7 +4,6 @@
  * bank file loaded and played through Native the way a game does. Clips are told apart by tone.
  */
 using System;
-using System.IO;
 using System.Linq;
 using NorteDor.AkPlayer;
 using Xunit;
@@ -15,11 +14,6 @@ namespace NorteDor.Tests.AkPlayer;
 
 public class MusicSpatialTests {
     const ulong Go = NativeHarness.Go;
-
-    static void Load(string dir, BankWriter w) {
-        File.WriteAllBytes(Path.Combine(dir, "t.bnk"), w.Build());
-        Assert.Equal(1, Native.CSharp_LoadBank__SWIG_1("t.bnk", out _));
-    }
 
     // event ev with one play action (id ev + 1) on target
     static void Ev(BankWriter w, uint ev, uint target) {
@@ -59,7 +53,7 @@ public class MusicSpatialTests {
         var root = new PlaylistItem { Loop = 1, Children = { new PlaylistItem { SegmentId = 1, Loop = 1 }, new PlaylistItem { SegmentId = 2, Loop = 1 } } };
         w.Add(H.MusicRanSeq, 3, Playlist(w.Version, new Base(), [1, 2], root));
         Ev(w, 100, 3);
-        Load(dir, w);
+        NativeHarness.LoadBank(dir, w.Build());
 
         uint pid = Native.CSharp_PostEvent__SWIG_3(100, Go, Engine.CbEndOfEvent | Engine.CbMusicSyncEntry | Engine.CbMusicSyncExit, (IntPtr)1, (IntPtr)5);
         var s = NativeHarness.Render(0.9);
@@ -88,7 +82,7 @@ public class MusicSpatialTests {
         w.Add(H.MusicSwitch, 3, MusicSwitch(w.Version, b, [1, 2], [(90, 1)],
             new() { ChildIndex = 1, ChildCount = 2 }, new() { AudioNode = 1 }, new() { Key = 92, AudioNode = 2 }));
         Ev(w, 100, 3);
-        Load(dir, w);
+        NativeHarness.LoadBank(dir, w.Build());
 
         Native.CSharp_PostEvent__SWIG_3(100, Go);
         NativeHarness.Render(0.3);
@@ -107,7 +101,7 @@ public class MusicSpatialTests {
         w.Add(H.Sound, 10, Sound(150, new Base { Is3D = true, Attenuation = 80 }.I(PropId.Loop, 0), 1));
         w.Add(H.Attenuation, 80, Attenuation([0, -1, -1, -1, -1, -1, -1], (0, Pts(0, 0, 4, 100, -40, 4))));
         Ev(w, 100, 10);
-        Load(dir, w);
+        NativeHarness.LoadBank(dir, w.Build());
 
         // the listener stands at x 100 facing +x, so its right is -z
         Native.CSharp_AddDefaultListener(9);
@@ -138,7 +132,7 @@ public class MusicSpatialTests {
         w.Add(H.Sound, 11, Sound(150, new Base { Bus = 30 }, 2));
         Ev(w, 100, 10);
         Ev(w, 110, 11);
-        Load(dir, w);
+        NativeHarness.LoadBank(dir, w.Build());
 
         Native.CSharp_PostEvent__SWIG_3(100, Go);
         var alone = NativeHarness.Render(0.5);

@@ -31,6 +31,13 @@ namespace NorteDor.Tests.AkPlayer
             return folder;
         }
 
+        // Writes the bank into the folder and loads it by name, as a game loads its banks.
+        public static void LoadBank(string dir, byte[] bank)
+        {
+            File.WriteAllBytes(Path.Combine(dir, "t.bnk"), bank);
+            Xunit.Assert.Equal(1, Native.CSharp_LoadBank__SWIG_1("t", out _));
+        }
+
         // Interleaved stereo output of the given seconds, asked for in blocks of 1024 frames.
         public static float[] Render(double seconds)
         {

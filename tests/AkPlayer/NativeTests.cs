@@ -41,12 +41,6 @@ namespace NorteDor.Tests.AkPlayer
             return w.Build();
         }
 
-        static void Load(string dir, byte[] bank)
-        {
-            File.WriteAllBytes(Path.Combine(dir, "t.bnk"), bank);
-            Assert.Equal(1, Native.CSharp_LoadBank__SWIG_1("t", out _));
-        }
-
         static uint Post(uint ev, int cookie) => Native.CSharp_PostEvent__SWIG_3(ev, Go, Engine.CbEndOfEvent, (IntPtr)1, (IntPtr)cookie);
 
         [Fact]
@@ -59,7 +53,7 @@ namespace NorteDor.Tests.AkPlayer
             {
                 string dir = Start();
                 Assert.True(Native.CSharp_IsInitialized());
-                Load(dir, Bnk(1, AdpcmTone(0.5, 440, rate: 44100)));
+                LoadBank(dir, Bnk(1, AdpcmTone(0.5, 440, rate: 44100)));
                 Assert.Equal(1, Native.CSharp_Init(IntPtr.Zero));
                 Native.CSharp_PostEvent__SWIG_5(Ev, Go);
                 var s = Render(0.6);
@@ -147,7 +141,7 @@ namespace NorteDor.Tests.AkPlayer
                 File.WriteAllBytes(Path.Combine(dir, "akcodebooks.bin"), m.ToArray());
             }
             Start(dir);
-            Load(dir, Bnk(1, how == 1 || how == 2 ? null : wem, (byte)(how == 0 ? 2 : 0)));
+            LoadBank(dir, Bnk(1, how == 1 || how == 2 ? null : wem, (byte)(how == 0 ? 2 : 0)));
             uint pid = how == 0 ? Native.CSharp_PostEvent__SWIG_9("Play_Tone", Go, Engine.CbEndOfEvent, (IntPtr)1, (IntPtr)0x44) : Post(Ev, 0x44);
             Assert.True(Rms(Render(0.3)) > 0.05);
             Assert.Empty(Callbacks());
@@ -181,7 +175,7 @@ namespace NorteDor.Tests.AkPlayer
         public void CaptureWritesWhatWasRenderedAndSuspendSilences()
         {
             string dir = Start(), wav = Path.Combine(dir, "out.wav");
-            Load(dir, Bnk(1, AdpcmTone(1, 440)));
+            LoadBank(dir, Bnk(1, AdpcmTone(1, 440)));
             Native.CSharp_PostEvent__SWIG_5(Ev, Go);
             Native.CSharp_StartOutputCapture(wav);
             var s = Render(0.1);
