@@ -186,12 +186,14 @@ namespace NorteDor.AkPlayer {
         }
 
         /// <summary>
-        /// Fades this id's voices over fadeMs converted to frames and marks its music contexts
-        /// stopped; the Playing record then ends through its Active count as those voices finish.
+        /// Fades this id's voices over fadeMs converted to frames and marks its running continuous
+        /// containers and music contexts stopped; the Playing record then ends through its Active
+        /// count as those voices finish.
         /// </summary>
         public void StopPlayingId(uint pid, int fadeMs) {
             Enqueue(() => {
                 foreach (var v in voices) if (v.Inst.Owner.Id == pid) v.Stop(fadeMs * Rate / 1000);
+                foreach (var li in liveInstances) if (li.Owner.Id == pid) li.Stopped = true;
                 musicStopPlaying(pid, fadeMs);
             });
         }

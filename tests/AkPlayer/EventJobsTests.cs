@@ -181,6 +181,11 @@ public class EventJobsTests {
         Near(0.5, L(s, 0.2, 0.3) / a);
         Assert.Equal(0, L(s, 0.52, 0.59));
         Assert.Equal(p, Assert.Single(Callbacks()).PlayingId);
+        p = Native.CSharp_PostEvent__SWIG_3(123, Go, 1, 1, 5);   // a continuous container ends too
+        Render(0.1);
+        Native.CSharp_StopPlayingID__SWIG_1(p, 0);
+        Assert.Equal(0, L(Render(1.2), 0.02, 1.2));
+        Assert.Equal(p, Assert.Single(Callbacks()).PlayingId);
         Post(115);
         a = L(Render(0.2));
         double Step(ulong go, int action, int ms = 0) { Native.CSharp_ExecuteActionOnEvent__SWIG_2(115, action, go, ms); return L(Render(0.2)) / a; }
