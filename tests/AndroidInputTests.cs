@@ -1,3 +1,4 @@
+using System.Linq;
 using NorteDor.AndroidInput;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -33,6 +34,17 @@ namespace NorteDor.Tests
             Assert.Null(Discover("Keyboard", "Keyboard", "{\"motionAxes\":[15,16]}"));
             // Another class of the same interface keeps what was matched, here nothing.
             Assert.Null(Discover("Android", "AndroidJoystick", "{\"motionAxes\":[15,16]}"));
+
+            // Each child placed at an offset lies inside its parent's declared state block, as
+            // the input package requires when it builds the layout for a controller.
+            foreach (string json in InputSystem.layouts.Values)
+            {
+                var controls = System.Text.Json.JsonDocument.Parse(json).RootElement.GetProperty("controls").EnumerateArray()
+                    .ToDictionary(c => c.GetProperty("name").GetString());
+                foreach (var (name, c) in controls)
+                    if (name.Contains('/') && c.TryGetProperty("offset", out var offset) && controls[name.Split('/')[0]].TryGetProperty("sizeInBits", out var size))
+                        Assert.True(offset.GetInt32() * 8 + (c.TryGetProperty("sizeInBits", out var bits) ? bits.GetInt32() : 32) <= size.GetInt32(), name);
+            }
         }
     }
 }

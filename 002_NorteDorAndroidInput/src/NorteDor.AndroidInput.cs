@@ -46,7 +46,7 @@ namespace NorteDor.AndroidInput
     { ""name"": ""leftStick/y"", ""parameters"": ""invert"" },
     { ""name"": ""leftStick/up"", ""parameters"": ""invert,clamp=1,clampMin=-1.0,clampMax=0.0"" },
     { ""name"": ""leftStick/down"", ""parameters"": ""invert=false,clamp=1,clampMin=0,clampMax=1.0"" },
-    { ""name"": ""rightStick"", ""offset"": 72, ""format"": ""VEC2"", ""sizeInBits"": 64 },
+    { ""name"": ""rightStick"", ""offset"": 72, ""format"": ""VEC2"", ""sizeInBits"": 128 },
     { ""name"": ""rightStick/y"", ""offset"": 12, ""parameters"": ""invert"" },
     { ""name"": ""rightStick/up"", ""parameters"": ""invert,clamp=1,clampMin=-1.0,clampMax=0.0"" },
     { ""name"": ""rightStick/down"", ""parameters"": ""invert=false,clamp=1,clampMin=0,clampMax=1.0"" },
