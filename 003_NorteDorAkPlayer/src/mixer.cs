@@ -24,6 +24,11 @@ namespace NorteDor.AkPlayer
         public static volatile bool Paused;
         static FileStream capture;
         /// <summary>
+        /// Held by Capture while it writes a block and by StopCapture while it takes the file, so
+        /// the file is never patched or closed in the middle of a block.
+        /// </summary>
+        static readonly object capLock = new object();
+        /// <summary>
         /// Grows to the largest block seen and is then reused, at four bytes per stereo frame.
         /// </summary>
         static byte[] capBuf = new byte[0];
@@ -73,9 +78,9 @@ namespace NorteDor.AkPlayer
 
         public static void StopCapture()
         {
-            var file = capture;
+            FileStream file;
             // Cleared before patching so that the audio thread stops appending.
-            capture = null;
+            lock (capLock) { file = capture; capture = null; }
             if (file == null) return;
             long length = file.Length;
             file.Position = 4;
@@ -107,14 +112,22 @@ namespace NorteDor.AkPlayer
                     capBuf[i * 4 + ch * 2 + 1] = (byte)(s >> 8);
                 }
             }
-            try
+            lock (capLock)
             {
-                file.Write(capBuf, 0, frames * 4);
-            }
-            catch
-            {
-                // A failed write ends the recording by dropping the field.
-                capture = null;
+                // A file that StopCapture has taken, or that a new recording has replaced, gets no
+                // more blocks.
+                if (capture != file) return;
+                try
+                {
+                    file.Write(capBuf, 0, frames * 4);
+                }
+                catch (Exception ex)
+                {
+                    // A failed write ends the recording: StopCapture completes the header of what
+                    // was written and closes the file.
+                    Debug.LogError("NorteDor audio: capture failed: " + ex);
+                    StopCapture();
+                }
             }
         }
 

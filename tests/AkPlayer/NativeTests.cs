@@ -192,6 +192,20 @@ namespace NorteDor.Tests.AkPlayer
             Assert.Equal(0, Rms(Render(0.1)));
             Native.CSharp_WakeupFromSuspend();
             Assert.True(Rms(Render(0.1)) > 0.1);
+
+            // Captures stopped and started while the audio thread writes blocks: each file is whole.
+            bool done = false;
+            var audio = new System.Threading.Thread(() => { var b = new float[2048]; while (!System.Threading.Volatile.Read(ref done)) EngineHost.AudioFilter(b, 2); });
+            audio.Start();
+            for (int i = 0; i < 1000; i++) Native.CSharp_StartOutputCapture(Path.Combine(dir, i + ".wav"));
+            System.Threading.Volatile.Write(ref done, true);
+            audio.Join();
+            Native.CSharp_StopOutputCapture();
+            for (int i = 0; i < 1000; i++)
+            {
+                f = File.ReadAllBytes(Path.Combine(dir, i + ".wav"));
+                Assert.Equal((0x46464952, f.Length - 8, 0x45564157, 0x61746164, f.Length - 44, 0), (I(0), I(4), I(8), I(36), I(40), f.Length % 4));
+            }
         }
     }
 }
