@@ -325,9 +325,9 @@ namespace NorteDor.AkPlayer {
                 if (!hdrLoudest.TryGetValue(id, out lvl)) lvl = -200f;
                 if (lvl >= top) top = lvl;
                 else {
-                    float release = Math.Max(0.01f, b.Props.F(29, 0.5f));
+                    float release = Math.Max(0.01f, b.Props.F(PropId.HdrRelease, 0.5f));
                     float decay = (float)Math.Exp(-frames / (double)Rate / release);
-                    float floor = b.Props.F(27, 0f) - 1f;
+                    float floor = b.Props.F(PropId.HdrThreshold, 0f) - 1f;
                     top = Math.Max(lvl, Math.Max(floor, lvl + (top - lvl) * decay));
                 }
                 hdrTop[id] = top;
@@ -343,7 +343,7 @@ namespace NorteDor.AkPlayer {
             if (bus == 0 || !hdrTop.TryGetValue(bus, out top)) return 0f;
             var b = Get<BusNode>(bus);
             if (b == null) return 0f;
-            float th = b.Props.F(27, 0f), ratio = Math.Max(1f, b.Props.F(28, 16f));
+            float th = b.Props.F(PropId.HdrThreshold, 0f), ratio = Math.Max(1f, b.Props.F(PropId.HdrRatio, 16f));
             return top <= th ? 0f : -(top - th) * (1f - 1f / ratio);
         }
 
@@ -411,9 +411,9 @@ namespace NorteDor.AkPlayer {
                 // The base delay comes from property 15 in milliseconds, plus a random amount
                 // inside its range when one exists. A base of 100 with a range of 0..50 at 48000
                 // Hz gives 4800 to 7200 frames.
-                long d = Ms(a.Props.I(15, 0));
+                long d = Ms(a.Props.I(PropId.Delay, 0));
                 float lo, hi;
-                if (a.Props.Range(15, out lo, out hi)) d += Ms(lo + rnd.NextDouble() * (hi - lo));
+                if (a.Props.Range(PropId.Delay, out lo, out hi)) d += Ms(lo + rnd.NextDouble() * (hi - lo));
                 if (d <= 0) { RunAction(a, p); continue; }
                 // Each delayed action holds the record open through Active until it has run. The
                 // final EndCheck ends the record at once if nothing was delayed or started.
@@ -426,11 +426,11 @@ namespace NorteDor.AkPlayer {
         void RunAction(ActionObj a, Playing p) {
             // The fade comes from property 16 in ms; scope bit 0 limits the action to the posting
             // game object.
-            int fade = a.Props.I(16, 0);
+            int fade = a.Props.I(PropId.TransitionTime, 0);
             bool objScope = (a.Scope & 1) != 0;
             switch (a.Kind) {
             case 4: case 5: { // play
-                float pct = a.Props.F(17, 100f);
+                float pct = a.Props.F(PropId.Probability, 100f);
                 // A probability below 100 skips the play with a chance of (100 - pct)%; with pct
                 // 30 the sound plays only when the roll lands under 30.
                 if (pct < 100f && rnd.NextDouble() * 100.0 >= pct) return;
@@ -729,13 +729,13 @@ namespace NorteDor.AkPlayer {
             for (uint cur = s.Id, depth = 0; cur != 0 && depth < 32; depth++) {
                 var node = Get<Node>(cur);
                 if (node == null) break;
-                delay += node.Props.F(59, 0f);
+                delay += node.Props.F(PropId.InitialDelay, 0f);
                 cur = node.ParentId;
             }
             var v = new Voice(src, s, inst, this) { OnDone = done, StartAt = at + (long)(delay * Rate) };
             // Loop property 58: when absent the sound plays once, 0 loops forever (LoopsLeft -1),
             // and n gives n - 1 repeats after the first play.
-            int loop = s.Props.Has(58) ? s.Props.I(58, 1) : 1;
+            int loop = s.Props.Has(PropId.Loop) ? s.Props.I(PropId.Loop, 1) : 1;
             v.LoopsLeft = loop == 0 ? -1 : loop - 1;
             v.RandomizeFrom(this, rnd);
             if (fadeInMs > 0) v.FadeIn(fadeInMs * Rate / 1000);
@@ -766,10 +766,10 @@ namespace NorteDor.AkPlayer {
             for (int depth = 0; nodeId != 0 && depth < 32; depth++) {
                 var n = Get<Node>(nodeId);
                 if (n == null) break;
-                volDb += n.Props.F(0, 0f) + n.Props.F(6, 0f); // volume + output‑bus volume both apply on this bus
-                pitch += n.Props.F(2, 0f);
-                lpf += n.Props.F(3, 0f);
-                hpfAcc += n.Props.F(4, 0f);
+                volDb += n.Props.F(PropId.Volume, 0f) + n.Props.F(PropId.MakeUpGain, 0f); // volume + make-up gain both apply on this bus
+                pitch += n.Props.F(PropId.Pitch, 0f);
+                lpf += n.Props.F(PropId.Lpf, 0f);
+                hpfAcc += n.Props.F(PropId.Hpf, 0f);
                 Dynamic(n, go, ref volDb, ref pitch, ref lpf);
                 ActionOverrides(n.Id, go, ref volDb, ref pitch, ref lpf);
                 if (bus == 0 && n.BusId != 0) bus = n.BusId;
@@ -780,10 +780,10 @@ namespace NorteDor.AkPlayer {
                 var bn = Get<BusNode>(bus);
                 if (bn == null) break;
                 if (hdrBus == 0 && (bn.HdrBits & 0x1) != 0) { hdrBus = bn.Id; preHdrDb = volDb; }
-                volDb += bn.Props.F(0, 0f) + bn.Props.F(5, 0f); // volume + bus volume
-                pitch += bn.Props.F(2, 0f);
-                lpf += bn.Props.F(3, 0f);
-                hpfAcc += bn.Props.F(4, 0f);
+                volDb += bn.Props.F(PropId.Volume, 0f) + bn.Props.F(PropId.BusVolume, 0f); // volume + bus volume
+                pitch += bn.Props.F(PropId.Pitch, 0f);
+                lpf += bn.Props.F(PropId.Lpf, 0f);
+                hpfAcc += bn.Props.F(PropId.Hpf, 0f);
                 Dynamic(bn, go, ref volDb, ref pitch, ref lpf);
                 ActionOverrides(bn.Id, go, ref volDb, ref pitch, ref lpf);
                 bus = bn.ParentId;
@@ -894,11 +894,11 @@ namespace NorteDor.AkPlayer {
         /// </summary>
         void Apply(int param, float v, ref float vol, ref float pitch, ref float lpf) {
             switch (param) {
-            case 0: vol += v; break;
-            case 2: pitch += v; break;
-            case 3: lpf += v; break;
-            case 4: hpfAcc += v; break;
-            case 5: case 6: vol += v; break; // bus volume and output bus volume both land on this bus
+            case PropId.Volume: vol += v; break;
+            case PropId.Pitch: pitch += v; break;
+            case PropId.Lpf: lpf += v; break;
+            case PropId.Hpf: hpfAcc += v; break;
+            case PropId.BusVolume: case PropId.MakeUpGain: vol += v; break; // bus volume and make-up gain both land on this bus
             }
         }
         float hpfAcc;

@@ -430,7 +430,7 @@ namespace NorteDor.AkPlayer
         public static int CSharp_UnloadBank__SWIG_5(uint id, IntPtr mem, IntPtr cb, IntPtr cookie)
         {
             // Reports a completed unload with Result 1, the Success code, for any non-zero cookie.
-            if (cookie != IntPtr.Zero) lock (pending) pending.Add(new Callback { Type = CbBank, Cookie = (int)cookie, BankId = id, Result = 1 });
+            if (cookie != IntPtr.Zero) lock (pending) pending.Add(new Callback { Type = CbBank, Cookie = (int)cookie, BankId = id, Result = Success });
             return Success;
         }
         /// <summary>

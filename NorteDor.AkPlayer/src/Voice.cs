@@ -89,8 +89,8 @@ namespace NorteDor.AkPlayer
             for (uint id = Node.Id, g = 0; id != 0 && g < 32; g++)
             {
                 var n = e.Get<Node>(id); if (n == null) break;
-                if (n.Props.Range(0, out float lo, out float hi)) volRand += lo + (float)r.NextDouble() * (hi - lo);
-                if (n.Props.Range(2, out lo, out hi)) pitchRand += lo + (float)r.NextDouble() * (hi - lo);
+                if (n.Props.Range(PropId.Volume, out float lo, out float hi)) volRand += lo + (float)r.NextDouble() * (hi - lo);
+                if (n.Props.Range(PropId.Pitch, out lo, out hi)) pitchRand += lo + (float)r.NextDouble() * (hi - lo);
                 id = n.ParentId;
             }
         }
