@@ -26,7 +26,7 @@ namespace NorteDor.AkPlayer
                 foreach (var s in segs) if (a >= s[0] && a < s[0] + s[2]) return a - s[0] + s[1];
                 return -1;
             };
-            var trails = new SortedDictionary<long, long>();
+            var pointers = new SortedDictionary<long, long>();
             for (int i = 0; i < shnum; i++)
             {
                 int p = (int)shoff + i * shsz;
@@ -35,12 +35,12 @@ namespace NorteDor.AkPlayer
                 for (long e = eo; e + 24 <= eo + es; e += 24)
                 {
                     if ((BitConverter.ToUInt64(lib, (int)e + 8) & 0xFFFFFFFFu) != 8) continue;
-                    trails[BitConverter.ToInt64(lib, (int)e)] = BitConverter.ToInt64(lib, (int)e + 16);
+                    pointers[BitConverter.ToInt64(lib, (int)e)] = BitConverter.ToInt64(lib, (int)e + 16);
                 }
             }
             // adjacent pointer slots with ascending targets: each gap between targets = one book
             List<byte[]> best = null; var run = new List<long>(); long prev = long.MinValue;
-            foreach (var kv in trails)
+            foreach (var kv in pointers)
             {
                 if (kv.Key == prev + 8 && run.Count > 0 && kv.Value > run[run.Count - 1] && kv.Value - run[run.Count - 1] < 8192)
                     run.Add(kv.Value);
@@ -83,7 +83,7 @@ namespace NorteDor.AkPlayer
                 return -1;
             };
             // relocated pointer slots: slot rva -> target rva
-            var trails = new SortedDictionary<long, long>();
+            var pointers = new SortedDictionary<long, long>();
             // PE base relocations: (pageRva u32, blockSize u32, {type:4,off:12} entries)
             long rp = toFile(relRva);
             if (rp < 0) throw new FormatException("no base relocations");
@@ -98,12 +98,12 @@ namespace NorteDor.AkPlayer
                     if (ent >> 12 != 10) continue;
                     long va = page + (ent & 0xFFF), f = toFile(va);
                     if (f >= 0 && f + 8 <= lib.Length)
-                        trails[va] = BitConverter.ToInt64(lib, (int)f) - delta;
+                        pointers[va] = BitConverter.ToInt64(lib, (int)f) - delta;
                 }
                 off += blk;
             }
             List<byte[]> best = null; var run = new List<long>(); long prev = long.MinValue;
-            foreach (var kv in trails)
+            foreach (var kv in pointers)
             {
                 if (kv.Key == prev + 8 && run.Count > 0 && kv.Value > run[run.Count - 1] && kv.Value - run[run.Count - 1] < 8192)
                     run.Add(kv.Value);

@@ -194,7 +194,7 @@ namespace NorteDor.AkPlayer {
             Enqueue(() => {
                 foreach (var v in voices) if (v.Inst.Owner.Id == pid) v.Stop(fadeMs * Rate / 1000);
                 foreach (var li in liveInstances) if (li.Owner.Id == pid) li.Stopped = true;
-                musicStopPlaying(pid, fadeMs);
+                MusicStopPlaying(pid, fadeMs);
             });
         }
 
@@ -581,8 +581,8 @@ namespace NorteDor.AkPlayer {
             var sound = o as SoundNode;
             if (sound != null) { StartSound(sound, inst, done, at, fadeInMs); return; }
 
-            var rnd2 = o as RanSeqNode;
-            if (rnd2 != null) { PlayRanSeq(rnd2, inst, done, at, fadeInMs); return; }
+            var ranSeq = o as RanSeqNode;
+            if (ranSeq != null) { PlayRanSeq(ranSeq, inst, done, at, fadeInMs); return; }
 
             var sw = o as SwitchNode;
             if (sw != null) {
@@ -1202,7 +1202,7 @@ namespace NorteDor.AkPlayer {
             return ctx.Seg != null && ctx.Seg.Id == id;
         }
 
-        void musicStopPlaying(uint pid, int fadeMs) {
+        void MusicStopPlaying(uint pid, int fadeMs) {
             foreach (var ctx in music) {
                 if (ctx.Inst.Owner.Id != pid) continue;
                 ctx.Stopped = true;

@@ -207,13 +207,13 @@ namespace NorteDor.AkPlayer
                 Array.Clear(data, 0, data.Length);
                 return;
             }
-            var passes = data.Length / channels;
+            var frames = data.Length / channels;
             // buf holds interleaved stereo, two floats per frame, whatever the output channel
             // count.
-            if (buf.Length < passes * 2) buf = new float[passes * 2];
+            if (buf.Length < frames * 2) buf = new float[frames * 2];
             try
             {
-                e.Render(buf, passes);
+                e.Render(buf, frames);
             }
             catch (Exception ex)
             {
@@ -224,11 +224,11 @@ namespace NorteDor.AkPlayer
             }
             if (channels == 2)
             {
-                Array.Copy(buf, data, passes * 2);
+                Array.Copy(buf, data, frames * 2);
                 Capture(data, channels);
                 return;
             }
-            for (int i = 0; i < passes; i++)
+            for (int i = 0; i < frames; i++)
             {
                 if (channels == 1)
                 {

@@ -120,8 +120,8 @@ namespace NorteDor.AkPlayer
         {
             e.Params(Node.Id, Inst.Go, out float db, out float pitch, out float lpfX,
                 out uint hBus, out float hBase, out float hpfX);
-            var sp = e.SpatialFor(Node.Id, Inst.Go);
-            float volDb = volRand + ExtraDb + sp.VolDb;
+            var spatial = e.SpatialFor(Node.Id, Inst.Go);
+            float volDb = volRand + ExtraDb + spatial.VolDb;
             HdrBus = hBus;
             if (hBus != 0)
             {
@@ -133,11 +133,11 @@ namespace NorteDor.AkPlayer
             }
             db += volDb;
             pitch += pitchRand;
-            lpfX += sp.Lpf;
+            lpfX += spatial.Lpf;
             // dB becomes linear gain, so -6 dB gives about 0.501; at -96 dB or below the voice is
             // muted.
             float g = db <= -96 ? 0 : (float)Math.Pow(10, db / 20.0);
-            if (!sp.Is3D)
+            if (!spatial.Is3D)
             {
                 // Not positioned: mono sits 3dB down in each channel.
                 newL = newR = C == 1 ? g * 0.7071068f : g;
@@ -145,7 +145,7 @@ namespace NorteDor.AkPlayer
             else
             {
                 // L-R equal-power pan.
-                double theta = (sp.Pan + 1) * Math.PI / 4;
+                double theta = (spatial.Pan + 1) * Math.PI / 4;
                 float L = (float)Math.Cos(theta), R = (float)Math.Sin(theta);
                 if (C == 1) { newL = g * L; newR = g * R; }
                 else
