@@ -499,7 +499,7 @@ namespace NorteDor.AkPlayer {
             if (prev == state) return;
             states[group] = state;
             StateGroupInfo info;
-            uint t = (uint)(stateGroups.TryGetValue(group, out info) ? info.TimeMs(prev, state) : 0);
+            uint t = stateGroups.TryGetValue(group, out info) ? info.TimeMs(prev, state) : 0;
             if (t > 0) stateFades[group] = new StateFade { From = prev, Start = Now, Len = (long)t * Rate / 1000 };
             else stateFades.Remove(group);
             // Runs after states is updated, so ChooseSwitchChild sees the new value.
@@ -675,7 +675,7 @@ namespace NorteDor.AkPlayer {
         void PlayRanSeq(RanSeqNode n, Instance inst, Action done, long at, int fadeInMs) {
             if (n.PlayIds.Length == 0) { done(); return; }
             // Non-continuous mode plays one child per trigger and passes done straight through.
-            if (n.IsContinuous == false) { Play(n.PlayIds[PickNext(n, inst.Go)], inst, done, at, fadeInMs); return; }
+            if (!n.IsContinuous) { Play(n.PlayIds[PickNext(n, inst.Go)], inst, done, at, fadeInMs); return; }
             liveInstances.Add(inst);
             inst.Owner.Active++;
             // LoopCount 2 with 3 children plays 0, 1, 2, 0, 1, 2 and then finishes; -1 never
@@ -1149,7 +1149,7 @@ namespace NorteDor.AkPlayer {
         /// </summary>
         void Transition(MusicCtx ctx, MusicSwitchNode sw, uint from, uint to) {
             var rule = FindRule(sw, from, to);
-            uint syncType = (uint)(rule != null ? (int)rule.SyncType : 0);
+            uint syncType = rule != null ? rule.SyncType : 0;
             long wanted = SyncPoint(ctx, syncType);
             int outMs = rule != null ? rule.SrcTime : 0, inMs = rule != null ? rule.DstTime : 0;
             long stopAt = wanted + (rule != null ? Ms(rule.SrcFadeOffset) : 0);
@@ -1272,7 +1272,7 @@ namespace NorteDor.AkPlayer {
                 var vol = att.CurveFor(0);
                 if (vol != null) {
                     float v = Curve.Eval(vol, dist);
-                    float gain = att.Scaling[(int)att.Use[0]] == 2 ? 1f + v : (float)Math.Pow(10, v / 20.0);
+                    float gain = att.Scaling[att.Use[0]] == 2 ? 1f + v : (float)Math.Pow(10, v / 20.0);
                     s.VolDb = gain <= 0.0001f ? -200f : (float)(20.0 * Math.Log10(gain));
                 }
                 var lpf = att.CurveFor(3);

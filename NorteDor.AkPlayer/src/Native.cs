@@ -386,7 +386,7 @@ namespace NorteDor.AkPlayer
             if (E == null) return Fail;
             var result = Load(name, out id);
             if (cookie != IntPtr.Zero) lock (pending) pending.Add(new Callback { Type = CbBank, Cookie = (int)cookie, BankId = id, Result = result });
-            return result == Success ? Success : result;
+            return result;
         }
         /// <summary>
         /// The bank type argument is ignored.
@@ -637,7 +637,7 @@ namespace NorteDor.AkPlayer
             lock (pending) { items.AddRange(pending); pending.Clear(); }
             // Engine callbacks are drained completely on each call.
             if (E != null) { Callback c; while (E.TryGetCallback(out c)) items.Add(c); }
-            Native.Header last = null; int first = 0;
+            Header last = null; int first = 0;
             foreach (var c in items)
             {
                 // Bank callbacks always pass. Other callbacks are dropped when either their cookie
@@ -646,7 +646,7 @@ namespace NorteDor.AkPlayer
                 table.Add(c);
                 // Slots start at 1, so 0 can mean null.
                 int at = table.Count;
-                var h = new Native.Header { Cookie = c.Cookie, Type = (int)c.Type, Data = at };
+                var h = new Header { Cookie = c.Cookie, Type = (int)c.Type, Data = at };
                 table.Add(h);
                 int hAt = table.Count;
                 // The first kept header becomes the list head, and each later header is linked
